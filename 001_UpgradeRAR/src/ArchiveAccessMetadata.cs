@@ -2,6 +2,12 @@ using System.Text.Json;
 
 namespace UpgradeRAR;
 
+internal enum ArchiveEncryptionMode
+{
+    Aes256,
+    WindowsZipCrypto
+}
+
 internal sealed class ArchiveAccessMetadata
 {
     public int Version { get; set; } = 4;

@@ -7,6 +7,16 @@ using UpgradeRAR.Licensing;
 
 namespace UpgradeRAR;
 
+internal enum ProLicenseMode
+{
+    Reader,
+    Trial,
+    Pro,
+    Standard,
+    UpdateNotIncluded,
+    Expired
+}
+
 internal sealed record ProLicenseStatus(
     ProLicenseMode Mode,
     bool IsArchiveFeaturesActive,

@@ -2,6 +2,13 @@ using System.Net.Mail;
 
 namespace UpgradeRAR;
 
+internal enum MailProviderKind
+{
+    GmailOAuth,
+    MicrosoftOAuth,
+    SmtpAppPassword
+}
+
 internal sealed class MailAccountProfile
 {
     /// <summary>

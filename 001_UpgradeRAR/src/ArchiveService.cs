@@ -123,7 +123,7 @@ internal static class ArchiveService
                 {
                     foreach (var directory in iso.GetDirectories("", "*", SearchOption.AllDirectories))
                         visit(new Entry(directory, true, 0, 0, iso.GetLastWriteTime(directory)), () => Stream.Null);
-                    foreach (var name in iso.GetFiles("", "*", SearchOption.AllDirectories))
+                    foreach (var name in iso.GetFiles("", "*.*", SearchOption.AllDirectories))
                     {
                         var length = iso.GetFileLength(name);
                         visit(new Entry(name.Split(';')[0], false, length, length, iso.GetLastWriteTime(name)),
@@ -312,7 +312,7 @@ internal static class ArchiveService
 
     private static ArchiveItem ToItem(Entry entry)
     {
-        var fullName = entry.Path.Replace('\\', '/').TrimEnd('/');
+        var fullName = entry.Path.Replace('\\', '/').Trim('/');
         var name = fullName[(fullName.LastIndexOf('/') + 1)..];
         var extension = Path.GetExtension(name).TrimStart('.').ToUpperInvariant();
         return new ArchiveItem

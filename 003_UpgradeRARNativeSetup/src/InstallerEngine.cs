@@ -159,7 +159,9 @@ namespace UpgradeRAR.NativeSetup
             var temp = Path.GetTempPath();
             var copy = Path.Combine(temp, "UpgradeRAR-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
             File.Copy(SetupPath, copy);
-            var arguments = "--uninstall-core \"/DIR=" + options.InstallDirectory + "\"" + (options.Silent ? " /VERYSILENT" : "");
+            // The installed uninstaller removes the folder that it sits in.
+            var dir = string.Equals(Path.GetFileName(SetupPath), SetupEdition.UninstallerExecutable, StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(SetupPath) : options.InstallDirectory;
+            var arguments = "--uninstall-core \"/DIR=" + dir + "\"" + (options.Silent ? " /VERYSILENT" : "");
             Process.Start(new ProcessStartInfo(copy, arguments) { UseShellExecute = false, WorkingDirectory = temp });
         }
 

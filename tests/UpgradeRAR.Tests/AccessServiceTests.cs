@@ -76,30 +76,37 @@ public sealed class AccessServiceTests(AccessServiceFixture service) : IClassFix
     private readonly AccessClient _client = new(service.ApiBase);
 
     [Fact]
-    public async Task AcceptedRequesterGetsTheSecretAndIsApprovedAtOnceLater()
+    public async Task AcceptedRequesterGetsTheSecretThatOpensTheZipAndIsApprovedAtOnceLater()
     {
         var owner = await service.VerifyAsync(_client, "owner@example.test");
-        var archiveId = Guid.NewGuid().ToString("N");
-        var registration = await _client.RegisterArchiveAsync(archiveId, "report.zip", "unlock-secret",
-            owner.DeviceId, owner.Token, default);
-        Assert.StartsWith(service.ApiBase, registration.AccessRequestUrl);
+        var folder = Directory.CreateTempSubdirectory("urar-approval-").FullName;
+        var source = Path.Combine(folder, "report.txt");
+        File.WriteAllText(source, "quarterly numbers");
+        var archive = Path.Combine(folder, "report.zip");
+        await ArchiveService.CreateEmailProtectedAsync([source], archive, ArchiveEncryptionMode.Aes256,
+            "owner@example.test", service.ApiBase, owner.DeviceId, owner.Token, default);
+        MailAttachmentGuard.Validate(archive);
+        var metadata = ArchiveService.ReadAccessMetadata(archive)!;
+        Assert.Equal(("approval", "owner@example.test"), (metadata.AccessMode, metadata.OwnerEmail));
+        Assert.StartsWith(service.ApiBase, metadata.AccessRequestUrl);
 
         var reader = await service.VerifyAsync(_client, "reader@example.test");
-        var receipt = await _client.CreateRequestAsync(archiveId, "Please", reader.DeviceId, reader.Token, default);
+        var receipt = await _client.CreateRequestAsync(metadata.ArchiveId, "Please", reader.DeviceId, reader.Token, default);
         Assert.Equal("pending", receipt.Status);
         Assert.Equal(new AccessRequestStatus("pending", null), await _client.GetRequestStatusAsync(
             receipt.RequestId, receipt.RequestToken, reader.DeviceId, reader.Token, default));
 
         await service.OwnerClicksAsync("owner@example.test", "Accept");
-        Assert.Equal(new AccessRequestStatus("approved", "unlock-secret"), await _client.GetRequestStatusAsync(
-            receipt.RequestId, receipt.RequestToken, reader.DeviceId, reader.Token, default));
+        var approved = await _client.GetRequestStatusAsync(receipt.RequestId, receipt.RequestToken, reader.DeviceId, reader.Token, default);
+        Assert.Equal("approved", approved.Status);
+        ArchiveService.ExtractAll(archive, Path.Combine(folder, "out"), approved.UnlockSecret);
+        Assert.Equal("quarterly numbers", File.ReadAllText(Path.Combine(folder, "out", "report.txt")));
 
-        var again = await _client.CreateRequestAsync(archiveId, "Again", reader.DeviceId, reader.Token, default);
+        var again = await _client.CreateRequestAsync(metadata.ArchiveId, "Again", reader.DeviceId, reader.Token, default);
         Assert.Equal("approved", again.Status);
-        Assert.Equal("unlock-secret", (await _client.GetRequestStatusAsync(
+        Assert.Equal(approved.UnlockSecret, (await _client.GetRequestStatusAsync(
             again.RequestId, again.RequestToken, reader.DeviceId, reader.Token, default)).UnlockSecret);
-
-        // Archive check (lead): the secret opens an email-protected ZIP made by the archive code.
+        Directory.Delete(folder, true);
     }
 
     [Fact]

@@ -85,16 +85,17 @@ namespace UpgradeRAR.NativeSetup.Tests
         [Fact]
         public void FailedInstallPutsThePreviousFilesBack()
         {
-            var previous = PayloadFiles().First(name => name.IndexOf('/') < 0);
-            Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, previous), "previous");
+            Assert.Equal(0, Run(Setup, "/VERYSILENT", "/DIR=" + Dir));
+            var app = Path.Combine(Dir, PayloadFiles().First(name => name.IndexOf('/') < 0));
+            File.WriteAllText(app, "previous");
+            var before = Directory.GetFiles(Dir, "*", SearchOption.AllDirectories).OrderBy(f => f).ToArray();
             // A file where the desktop folder should be makes the last step fail.
             File.WriteAllText(Path.Combine(home, "Desktop"), "");
 
             Assert.Equal(1, Run(Setup, "/VERYSILENT", "/DIR=" + Dir, "/DESKTOPICON"));
 
-            Assert.Equal(new[] { previous }, Directory.GetFileSystemEntries(Dir).Select(Path.GetFileName));
-            Assert.Equal("previous", File.ReadAllText(Path.Combine(Dir, previous)));
+            Assert.Equal(before, Directory.GetFiles(Dir, "*", SearchOption.AllDirectories).OrderBy(f => f));
+            Assert.Equal("previous", File.ReadAllText(app));
         }
     }
 }

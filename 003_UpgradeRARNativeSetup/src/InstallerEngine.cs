@@ -145,7 +145,7 @@ namespace UpgradeRAR.NativeSetup
                     user.DeleteSubKeyTree(Classes + ext, false);
             }
             user.DeleteSubKeyTree(Classes + SetupEdition.ArchiveClass, false);
-            
+            user.DeleteSubKeyTree(Classes + SetupEdition.ProtectedArchiveClass, false);
             user.DeleteSubKeyTree(SetupEdition.UninstallRegistryPath, false);
             return 0;
         }

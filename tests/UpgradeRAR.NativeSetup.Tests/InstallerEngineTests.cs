@@ -48,6 +48,13 @@ namespace UpgradeRAR.NativeSetup.Tests
             return WebUtility.HtmlDecode(string.Concat(files.Select(File.ReadAllText)));
         }
 
+        bool Uninstalled()
+        {
+            // The uninstaller may delete a key while it is read.
+            try { return !RegistryText().Contains("Upgrade"); }
+            catch (IOException) { return false; }
+        }
+
         string[] Shortcuts() { return Directory.GetFiles(home, "*.lnk", SearchOption.AllDirectories); }
 
         [Fact]
@@ -74,7 +81,7 @@ namespace UpgradeRAR.NativeSetup.Tests
 
             // The uninstaller hands the removal to a detached copy and returns at once.
             Assert.Equal(0, Run(uninstaller, "/UNINSTALL", "/VERYSILENT"));
-            for (int i = 0; i < 600 && RegistryText().Contains("Upgrade"); i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && !Uninstalled(); i++) Thread.Sleep(100);
 
             Assert.DoesNotContain("Upgrade", RegistryText());
             Assert.False(Directory.Exists(Dir));

@@ -92,7 +92,8 @@ internal static class ArchiveService
 
     private static void Walk(string path, string? password, Action<Entry, Func<Stream>> visit)
     {
-        switch (FormatOf(path))
+        var format = FormatOf(path);
+        switch (format)
         {
             case "ZIP":
                 using (var zip = new ZipFile(path) { Password = password })
@@ -105,7 +106,7 @@ internal static class ArchiveService
             case "TAR":
             case "TAR.GZ":
                 using (var file = File.OpenRead(path))
-                using (var data = FormatOf(path) == "TAR" ? (Stream)file : new GZipStream(file, CompressionMode.Decompress))
+                using (var data = format == "TAR" ? (Stream)file : new GZipStream(file, CompressionMode.Decompress))
                 using (var tar = new TarReader(data))
                 {
                     while (tar.GetNextEntry() is { } entry)

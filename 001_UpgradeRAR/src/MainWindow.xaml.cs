@@ -161,11 +161,12 @@ public partial class MainWindow : Window
     private async Task<bool> CompressAsync(string[] paths, bool emailProtection)
     {
         if (!CanCreate()) return false;
-        var dialog = new ProtectionOptionsDialog(emailProtection && _status.IsApprovalActive, _settings.VerifiedEmail);
+        var approval = emailProtection && _status.IsApprovalActive;
+        var dialog = new ProtectionOptionsDialog(approval, _settings.VerifiedEmail);
         if (ShowOwned(dialog) != true) return false;
         var parent = Directory.Exists(paths[0]) ? Directory.GetParent(paths[0])!.FullName : Path.GetDirectoryName(paths[0])!;
         var output = Path.Combine(parent, ArchiveService.DefaultArchiveName(paths) + ".zip");
-        return dialog.UseAccessApproval && emailProtection && _status.IsApprovalActive
+        return approval && dialog.UseAccessApproval
             ? await CreateEmailProtectedAsync(paths, output, dialog.EncryptionMode)
             : await CreatePlainAsync(paths, output, "ZIP", dialog.UsePassword ? dialog.ArchivePassword : null,
                 dialog.EncryptionMode, dialog.AccessOwnerEmail);

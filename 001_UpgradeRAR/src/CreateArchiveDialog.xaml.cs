@@ -175,9 +175,9 @@ public partial class CreateArchiveDialog : Window
         // SelectionChanged also fires while the XAML sets the initial IsSelected item, before
         // fields are ready; those calls are ignored.
         if (!IsLoaded) return;
-        // JAR has no ZipCrypto option, so a ZipCrypto choice is reset to AES-256 (index 0) before
-        // the texts are refreshed.
-        if (SelectedFormat == "JAR" && EncryptionMode == ArchiveEncryptionMode.WindowsZipCrypto)
+        // Only ZIP and the email-protected ZIP offer ZipCrypto, so for any other format a ZipCrypto
+        // choice is reset to AES-256 (index 0) before the texts are refreshed.
+        if (SelectedFormat is not ("ZIP" or "UUPG") && EncryptionMode == ArchiveEncryptionMode.WindowsZipCrypto)
             EncryptionComboBox.SelectedIndex = 0;
         UpdateFormatInfo();
         if (!string.IsNullOrWhiteSpace(OutputTextBox.Text))

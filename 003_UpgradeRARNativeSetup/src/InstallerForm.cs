@@ -121,6 +121,14 @@ namespace UpgradeRAR.NativeSetup
             Close();
         }
 
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // The Install button is disabled only while the install runs; closing then would end
+            // the process midway, so the window stays open until the install is done.
+            if (!_install.Enabled) e.Cancel = true;
+            base.OnFormClosing(e);
+        }
+
         void UpdateProgress(SetupProgress value)
         {
             // Reported percentages are clamped to 0..100 because ProgressBar.Value throws outside

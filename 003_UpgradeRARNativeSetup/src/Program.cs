@@ -10,11 +10,12 @@ namespace UpgradeRAR.NativeSetup
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // The first command-line element is the executable path, so it is skipped before
-            // parsing switches.
-            var options = SetupOptions.Parse(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(System.Environment.GetCommandLineArgs(), 1)));
+            SetupOptions options = null;
             try
             {
+                // The first command-line element is the executable path, so it is skipped before
+                // parsing switches.
+                options = SetupOptions.Parse(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(System.Environment.GetCommandLineArgs(), 1)));
                 // The core removal is checked before the plain uninstall switch, so a command line
                 // carrying both runs the core removal directly.
                 if (options.UninstallCore)
@@ -46,9 +47,10 @@ namespace UpgradeRAR.NativeSetup
             }
             catch (Exception ex)
             {
-                // Any failure yields exit code 1; silent runs report nothing else.
+                // Any failure yields exit code 1; silent runs, and a command line that could not be
+                // parsed, report nothing else.
                 System.Environment.ExitCode = 1;
-                if (!options.Silent) MessageBox.Show(ex.Message, "Upgrade RAR Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (options != null && !options.Silent) MessageBox.Show(ex.Message, "Upgrade RAR Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
     }

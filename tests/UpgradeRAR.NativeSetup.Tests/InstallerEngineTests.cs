@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace UpgradeRAR.NativeSetup.Tests
@@ -103,6 +104,37 @@ namespace UpgradeRAR.NativeSetup.Tests
 
             Assert.Equal(before, Directory.GetFiles(Dir, "*", SearchOption.AllDirectories).OrderBy(f => f));
             Assert.Equal("previous", File.ReadAllText(app));
+        }
+
+        [Fact]
+        public void ClosingTheWindowDuringTheInstallWaitsForIt()
+        {
+            // In this process, so the uninstall entry goes to this user's registry until removed below.
+            var options = SetupOptions.Parse(new[] { "/DIR=" + Dir, "/NOASSOCIATIONS", "/NOSHORTCUTS", "/NOLAUNCH" });
+            bool openAfterClose = false;
+            var ui = new Thread(() =>
+            {
+                var form = new InstallerForm(options);
+                var install = form.Controls.OfType<Button>().Single(b => b.Text.StartsWith("Install"));
+                form.Shown += delegate
+                {
+                    install.PerformClick();
+                    form.Close();
+                    openAfterClose = !form.IsDisposed && form.Visible;
+                    // Finish closes the window once the install is done.
+                    var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                    timer.Tick += delegate { if (install.Enabled) install.PerformClick(); };
+                    timer.Start();
+                };
+                Application.Run(form);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(60000));
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(SetupEdition.UninstallRegistryPath, false);
+
+            Assert.True(openAfterClose);
+            Assert.True(File.Exists(Path.Combine(Dir, "UpgradeRAR-Uninstall.exe")));
         }
     }
 }

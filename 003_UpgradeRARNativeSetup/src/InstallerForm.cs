@@ -110,14 +110,14 @@ namespace UpgradeRAR.NativeSetup
             // install.
             if (_options.LaunchAfterInstall)
             {
-                System.Diagnostics.Process.Start(Path.Combine(_options.InstallDirectory, "UpgradeRAR.exe"));
+                System.Diagnostics.Process.Start(Path.Combine(_options.InstallDirectory, SetupEdition.AppExecutable));
             }
             Close();
         }
         void Cancel_Click(object sender, EventArgs e)
         {
             // Exit code 2 marks a user cancellation, matching the declined uninstall prompt.
-            System.Environment.ExitCode = 2;
+            Environment.ExitCode = 2;
             Close();
         }
 

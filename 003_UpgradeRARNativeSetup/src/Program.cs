@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace UpgradeRAR.NativeSetup
@@ -15,12 +16,12 @@ namespace UpgradeRAR.NativeSetup
             {
                 // The first command-line element is the executable path, so it is skipped before
                 // parsing switches.
-                options = SetupOptions.Parse(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(System.Environment.GetCommandLineArgs(), 1)));
+                options = SetupOptions.Parse(Environment.GetCommandLineArgs().Skip(1).ToList());
                 // The core removal is checked before the plain uninstall switch, so a command line
                 // carrying both runs the core removal directly.
                 if (options.UninstallCore)
                 {
-                    System.Environment.ExitCode = InstallerEngine.UninstallCore(options);
+                    Environment.ExitCode = InstallerEngine.UninstallCore(options);
                     if (!options.Silent) MessageBox.Show("Upgrade RAR Pro was removed. Personal settings and licenses were preserved.", "Uninstall Upgrade RAR Pro", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
@@ -30,7 +31,7 @@ namespace UpgradeRAR.NativeSetup
                     {
                         // Exit code 2 marks a user cancellation, the same value the form's Cancel
                         // button sets.
-                        System.Environment.ExitCode = 2;
+                        Environment.ExitCode = 2;
                         return;
                     }
                     // Removal is handed to a separately launched process and this process returns
@@ -49,7 +50,7 @@ namespace UpgradeRAR.NativeSetup
             {
                 // Any failure yields exit code 1; silent runs, and a command line that could not be
                 // parsed, report nothing else.
-                System.Environment.ExitCode = 1;
+                Environment.ExitCode = 1;
                 if (options != null && !options.Silent) MessageBox.Show(ex.Message, "Upgrade RAR Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

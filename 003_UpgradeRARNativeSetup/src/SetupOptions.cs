@@ -25,7 +25,7 @@ namespace UpgradeRAR.NativeSetup
         /// Per-user location under local application data, e.g. %LOCALAPPDATA%\Programs\Upgrade RAR
         /// Pro, writable without admin rights.
         /// </summary>
-        public static string DefaultInstallDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Upgrade RAR Pro"); } }
+        public static string DefaultInstallDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", InstallFolderName); } }
         /// <summary>
         /// The "_is1" suffix is appended to AppId to form the key name under the Windows Uninstall
         /// registry path.

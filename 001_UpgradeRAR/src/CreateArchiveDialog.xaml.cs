@@ -144,7 +144,7 @@ public partial class CreateArchiveDialog : Window
         var first = _sourcePaths[0];
         // A folder is saved beside itself in its parent; a file is saved in its own directory. A
         // drive root has no parent, so Documents is used instead.
-        var parent = Directory.Exists(first) ? System.IO.Directory.GetParent(first)?.FullName : Path.GetDirectoryName(first);
+        var parent = Directory.Exists(first) ? Directory.GetParent(first)?.FullName : Path.GetDirectoryName(first);
         parent ??= Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         OutputTextBox.Text = Path.Combine(parent, GetDefaultArchiveName() + GetExtension());
     }

@@ -156,7 +156,7 @@ public partial class MailAccountDialog : Window
             return;
         }
 
-        if (!System.Net.Mail.MailAddress.TryCreate(email, out _))
+        if (!MailAddress.TryCreate(email, out _))
         { MessageBox.Show(this, "Enter a valid sender email address.", "SMTP setup", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         // Port must be 1 to 65535. A non-numeric entry such as "abc" fails TryParse and shows the
         // same message.

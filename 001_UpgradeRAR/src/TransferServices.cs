@@ -1,17 +1,7 @@
 using System;
-using System.Formats.Tar;
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
-using System.Net.Mail;
-using System.Net.Sockets;
-using System.Text.Json;
-using DiscUtils.Iso9660;
-using ICSharpCode.SharpZipLib.Zip.Compression;
-using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
-using SharpCompress.Archives.Rar;
-using SharpCompress.Readers;
-using UpgradeRAR.Licensing;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace UpgradeRAR;
 
@@ -47,9 +37,9 @@ internal static class MailAttachmentGuard
 
         try
         {
-            using var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(fullPath);
+            using var zip = new ZipFile(fullPath);
             int payloadEntries = 0;
-            foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in zip)
+            foreach (ZipEntry entry in zip)
             {
                 // Directory entries and blank names are skipped before counting, so an archive
                 // holding only folders still fails the payload check below.

@@ -69,7 +69,7 @@ internal sealed class MailDeliveryService
         {
             // A rotated refresh token replaces the old one, so it is stored protected and saved at
             // once. Otherwise the next refresh could use a token the provider no longer accepts.
-            profile.ProtectedRefreshToken = LocalSecretProtector.Protect(token.RotatedRefreshToken!);
+            profile.ProtectedRefreshToken = LocalSecretProtector.Protect(token.RotatedRefreshToken);
             _store.Save(profile);
         }
         return token.AccessToken;

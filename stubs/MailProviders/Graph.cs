@@ -1,4 +1,4 @@
-// Stand-in for the Microsoft Graph mail routes that 001 calls: me, sendMail, drafts, attachment upload sessions, send and delete.
+// Stand-in for the Microsoft Graph mail routes that the app calls: me, sendMail, drafts, attachment upload sessions, send and delete.
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text.Json;

@@ -1,4 +1,4 @@
-// Stand-in for the mail providers that 001 calls by their real host names, on 127.0.0.1 (HTTPS on 443, SMTP on 2525): tests and manual runs only.
+// Stand-in for the mail providers that the app calls by their real host names, on 127.0.0.1 (HTTPS on 443, SMTP on 2525): tests and manual runs only.
 using System.Net;
 using System.Text.Json;
 using MailProviders;
